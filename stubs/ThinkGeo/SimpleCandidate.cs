@@ -1,0 +1,7 @@
+// Stand-in for ThinkGeo Map Suite: only the members this project calls.
+namespace ThinkGeo.MapSuite.Core
+{
+    public class SimpleCandidate
+    {
+    }
+}
