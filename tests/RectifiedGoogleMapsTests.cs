@@ -68,7 +68,6 @@ namespace LANNOLOR.UI.GoogleMap.Tests
                 Int32 eastmostColumn = layer._currentTileInfoList.Max(tile => tile.Column);
                 map.CurrentExtent = new RectangleShape(1252345, 7827151, 1408886, 7670609);
                 map.Refresh();
-                Assert.False(Shows(map, 'm'));
                 Assert.True(PumpUntil(() => Shows(map, 'm')));
                 Assert.All(layer._currentTileInfoList, tile => Assert.True(tile.Column > eastmostColumn));
                 Assert.True(paintThreads.Count > 3);

@@ -1,6 +1,5 @@
-// Stand-in for Google's map tile server, which is out of reach here: answers GET
-// /vt/lyrs=L&x=X&y=Y&z=Z on 127.0.0.1 with a 256 x 256 PNG that has a background colour for the
-// map type and the lines of a longitude/latitude graticule, placed by the Web Mercator formulas.
+// Stand-in for Google's tile server, out of reach here: answers GET /vt/lyrs=L&x=X&y=Y&z=Z on
+// 127.0.0.1 with a 256 x 256 PNG of the map type's colour and a longitude/latitude graticule.
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -13,6 +12,7 @@ namespace GoogleTileServer
 {
     public class TileServer
     {
+        private static readonly Color[] Backgrounds = { Color.FromArgb(242, 239, 233), Color.FromArgb(40, 80, 40), Color.FromArgb(210, 225, 190), Color.FromArgb(60, 60, 90) };
         private readonly HttpListener _listener = new HttpListener();
 
         public TileServer(Int32 port)
@@ -27,17 +27,7 @@ namespace GoogleTileServer
         /// </summary>
         public static Color GetBackground(Char mapType)
         {
-            switch (mapType)
-            {
-                case 'm':
-                    return Color.FromArgb(242, 239, 233);
-                case 's':
-                    return Color.FromArgb(40, 80, 40);
-                case 'p':
-                    return Color.FromArgb(210, 225, 190);
-                default:
-                    return Color.FromArgb(60, 60, 90);
-            }
+            return Backgrounds["mspy".IndexOf(mapType)];
         }
 
         private void Serve()
@@ -83,38 +73,28 @@ namespace GoogleTileServer
             using (Graphics graphics = Graphics.FromImage(bitmap))
             {
                 graphics.Clear(GetBackground(match.Groups[1].Value[0]));
-                for (Int64 k = (Int64)Math.Ceiling(Longitude(x, count) / spacing); k * spacing <= Longitude(x + 1, count); k++)
+                for (Int32 k = 0; k * spacing <= 360; k++)
                 {
-                    Single pixel = (Single)(((k * spacing + 180) / 360 * count - x) * 256);
-                    graphics.DrawLine(Pens.Black, pixel, 0, pixel, 256);
+                    Single column = (Single)((k * spacing / 360 * count - x) * 256);
+                    if (column >= 0 && column < 256)
+                    {
+                        graphics.DrawLine(Pens.Black, column, 0, column, 256);
+                    }
                 }
-                for (Int64 k = (Int64)Math.Ceiling(Latitude(y + 1, count) / spacing); k * spacing <= Latitude(y, count); k++)
+                for (Int32 k = (Int32)(-85 / spacing); k * spacing <= 85; k++)
                 {
                     Double latitude = k * spacing * Math.PI / 180;
                     Double mercatorY = (1 - Math.Log(Math.Tan(latitude) + 1 / Math.Cos(latitude)) / Math.PI) / 2;
-                    Single pixel = (Single)((mercatorY * count - y) * 256);
-                    graphics.DrawLine(Pens.Black, 0, pixel, 256, pixel);
+                    Single row = (Single)((mercatorY * count - y) * 256);
+                    if (row >= 0 && row < 256)
+                    {
+                        graphics.DrawLine(Pens.Black, 0, row, 256, row);
+                    }
                 }
                 MemoryStream memoryStream = new MemoryStream();
                 bitmap.Save(memoryStream, ImageFormat.Png);
                 return memoryStream.ToArray();
             }
-        }
-
-        /// <summary>
-        /// Longitude in degrees of the left edge of tile column x.
-        /// </summary>
-        private static Double Longitude(Int32 x, Int32 count)
-        {
-            return x * 360.0 / count - 180;
-        }
-
-        /// <summary>
-        /// Latitude in degrees of the top edge of tile row y.
-        /// </summary>
-        private static Double Latitude(Int32 y, Int32 count)
-        {
-            return Math.Atan(Math.Sinh(Math.PI * (1 - 2.0 * y / count))) * 180 / Math.PI;
         }
     }
 }
