@@ -15,7 +15,7 @@ using LANNOLOR.UI.GoogleMap.MapSuite;
 using ThinkGeo.MapSuite.Core;
 using ThinkGeo.MapSuite.DesktopEdition;
 using Xunit;
-using Utm32 = LANNOLOR.UI.GoogleMap.Example.Program;
+using ExampleProgram = LANNOLOR.UI.GoogleMap.Example.Program;
 
 namespace LANNOLOR.UI.GoogleMap.Tests
 {
@@ -46,12 +46,12 @@ namespace LANNOLOR.UI.GoogleMap.Tests
         [Fact]
         public void LayerReprojectsTilesAndFollowsProjectionString()
         {
-            RectifiedGoogleMapsLayer layer = new RectifiedGoogleMapsLayer(NewRepository(), Utm32.Utm32Projection, "Test");
+            RectifiedGoogleMapsLayer layer = new RectifiedGoogleMapsLayer(NewRepository(), ExampleProgram.Utm32Projection, "Test");
             Assert.True(MeridianOnEasting500000(Draw(layer, UtmView)));
             layer.ProjectionString = Google;
             Assert.Equal("WGS 84 / Pseudo-Mercator", layer.ShortProjectionNameString);
             Assert.False(MeridianOnEasting500000(Draw(layer, UtmView)));
-            layer.ProjectionString = Utm32.Utm32Projection;
+            layer.ProjectionString = ExampleProgram.Utm32Projection;
             Assert.Equal("ETRS89 / UTM zone 32N", layer.ShortProjectionNameString);
             Assert.True(MeridianOnEasting500000(Draw(layer, UtmView)));
         }
@@ -94,7 +94,7 @@ namespace LANNOLOR.UI.GoogleMap.Tests
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
             silent.Start();
             Environment.SetEnvironmentVariable("GOOGLE_MAPS_TILE_URL", "http://" + silent.LocalEndpoint + "/{0}{1}{2}{3}");
-            foreach (String projection in new[] { Google, Utm32.Utm32Projection })
+            foreach (String projection in new[] { Google, ExampleProgram.Utm32Projection })
             {
                 RectifiedGoogleMapsLayer layer = new RectifiedGoogleMapsLayer(NewRepository(), projection, "Test");
                 layer.TimeoutInSeconds = 1;
@@ -127,9 +127,9 @@ namespace LANNOLOR.UI.GoogleMap.Tests
         [Fact]
         public void AreIdenticalComparesSystemsNotSpelling()
         {
-            String respelt = Utm32.Utm32Projection.Replace(",", ", ").Replace("ETRS89 / UTM zone 32N", "UTM 32");
-            Assert.True(MapProjection.AreIdentical(Utm32.Utm32Projection, respelt));
-            Assert.False(MapProjection.AreIdentical(Utm32.Utm32Projection, Google));
+            String respelt = ExampleProgram.Utm32Projection.Replace(",", ", ").Replace("ETRS89 / UTM zone 32N", "UTM 32");
+            Assert.True(MapProjection.AreIdentical(ExampleProgram.Utm32Projection, respelt));
+            Assert.False(MapProjection.AreIdentical(ExampleProgram.Utm32Projection, Google));
         }
 
         private static Int32 StartTileServer()
