@@ -39,23 +39,25 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
             TerRect rect = GetTileRect(tile);
             Double pixelSize = (rect.UR.X - rect.LL.X) / TileSize;
             TerPoint[,] centres = new TerPoint[TileSize, TileSize];
-            TerPoint lowerLeft = new TerPoint(Double.MaxValue, Double.MaxValue);
-            TerPoint upperRight = new TerPoint(Double.MinValue, Double.MinValue);
+            TerRect bounds = new TerRect(new TerPoint(Double.MaxValue, Double.MaxValue), new TerPoint(Double.MinValue, Double.MinValue));
             for (Int32 x = 0; x < TileSize; x++)
             {
                 for (Int32 y = 0; y < TileSize; y++)
                 {
                     (Double x, Double y) centre = toGoogle.Transform(rect.LL.X + (x + 0.5) * pixelSize, rect.UR.Y - (y + 0.5) * pixelSize);
                     centres[x, y] = new TerPoint(centre.x, centre.y);
-                    lowerLeft = new TerPoint(Math.Min(lowerLeft.X, centre.x), Math.Min(lowerLeft.Y, centre.y));
-                    upperRight = new TerPoint(Math.Max(upperRight.X, centre.x), Math.Max(upperRight.Y, centre.y));
+                    bounds.LL.X = Math.Min(bounds.LL.X, centre.x);
+                    bounds.LL.Y = Math.Min(bounds.LL.Y, centre.y);
+                    bounds.UR.X = Math.Max(bounds.UR.X, centre.x);
+                    bounds.UR.Y = Math.Max(bounds.UR.Y, centre.y);
                 }
             }
 
             Bitmap bitmap = new Bitmap(TileSize, TileSize);
-            foreach (Tile googleTile in GoogleTerrace.ListTiles(new TerRect(lowerLeft, upperRight), new Display(TileSize, TileSize)))
+            foreach (Tile googleTile in GoogleTerrace.ListTiles(bounds, new Display(TileSize, TileSize)))
             {
                 GoogleTerrace.LoadTile(googleTile);
+                Bitmap googleImage = (Bitmap)googleTile.Image;
                 TerRect googleRect = GoogleTerrace.GetTileRect(googleTile);
                 Double googlePixelSize = (googleRect.UR.X - googleRect.LL.X) / TileSize;
                 for (Int32 x = 0; x < TileSize; x++)
@@ -66,7 +68,7 @@ namespace LANNOLOR.UI.GoogleMap.TiledTerrace
                         Double sourceY = Math.Floor((googleRect.UR.Y - centres[x, y].Y) / googlePixelSize);
                         if (sourceX >= 0 && sourceX < TileSize && sourceY >= 0 && sourceY < TileSize)
                         {
-                            bitmap.SetPixel(x, y, ((Bitmap)googleTile.Image).GetPixel((Int32)sourceX, (Int32)sourceY));
+                            bitmap.SetPixel(x, y, googleImage.GetPixel((Int32)sourceX, (Int32)sourceY));
                         }
                     }
                 }
