@@ -139,6 +139,11 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
                 // Setting the projection replaces the whole terrace and factory, not just a
                 // property.
                 CreateTerrace(value);
+                // Force complete re-drawing of map
+                if (_drawingSession != null)
+                {
+                    _drawingSession.ForceDifferentCanvas();
+                }
             }
         }
 
@@ -219,8 +224,8 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
                 {
                     CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
                     CancellationToken token = cancellationTokenSource.Token;
-                    TiledTerrace.TiledTerrace.GetTiles_UsingTask(token, _rectifiedTerrace, terRect, display, _currentTileInfoList);
                     _drawingSession = new DrawingSession(canvas, cancellationTokenSource);
+                    TiledTerrace.TiledTerrace.GetTiles_UsingTask(token, _rectifiedTerrace, terRect, display, _currentTileInfoList);
                     lock (_oldTileInfoList)
                     {
                         DrawTiles(canvas, _oldTileInfoList);                        

@@ -54,11 +54,25 @@ namespace LANNOLOR.UI.GoogleMap.Tests
             layer.ProjectionString = ExampleProgram.Utm32Projection;
             Assert.Equal("ETRS89 / UTM zone 32N", layer.ShortProjectionNameString);
             Assert.True(MeridianOnEasting500000(Draw(layer, UtmView)));
+            layer.UseTheadForDrawing = true;
+            Assert.True(PumpUntil(() => MeridianOnEasting500000(Draw(layer, UtmView))));
+            layer.ProjectionString = Google;
+            Assert.True(PumpUntil(() => !MeridianOnEasting500000(Draw(layer, UtmView))));
         }
 
         [Fact]
         public void OverlayRefreshesShownMapUntilViewShowsAndFollowsNewExtent()
         {
+            // A cached tile can arrive before the first threaded draw has recorded its session.
+            String repository = NewRepository();
+            Int32 ready = 0;
+            for (Int32 i = 1; i <= 100; i++)
+            {
+                RectifiedGoogleMapsLayer first = new RectifiedGoogleMapsLayer(repository, Google, "Test") { UseTheadForDrawing = true };
+                first.OnOverlayTileReady += () => Interlocked.Increment(ref ready);
+                Draw(first, GoogleView);
+                Assert.True(PumpUntil(() => ready == 2 * i));
+            }
             List<Int32> paintThreads = new List<Int32>();
             using (Form form = ShowMap(paintThreads))
             {
