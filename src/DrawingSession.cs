@@ -27,8 +27,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
             LastRefresh = DateTime.MinValue;
             CancellationTokenSource = cancellationTokenSource;
             // Refreshes for partial tile arrivals are throttled to at most one per 2000 ms.
-            int interval = Convert.ToInt32(2.0 * 1000.0);
-            MinTimeSpan = new TimeSpan(0, 0, 0, 0, interval);
+            MinTimeSpan = new TimeSpan(0, 0, 0, 0, 2000);
         }
 
         public Boolean IsCanvasIdentical(GeoCanvas canvas)
