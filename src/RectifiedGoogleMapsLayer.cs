@@ -318,21 +318,21 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
 
             // Compute the extent of the rectangle enclosing the tile in ground coordinates
             // LL => Lower Left
-            PointShape pointShape = new PointShape(rect.LL.X, rect.LL.Y);
-            ScreenPointF screenCoordinate = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, pointShape, canvas.Width, canvas.Height);
+            PointShape lowerLeftPoint = new PointShape(rect.LL.X, rect.LL.Y);
+            ScreenPointF lowerLeftScreen = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, lowerLeftPoint, canvas.Width, canvas.Height);
             // UR => Upper Right
-            PointShape pointShape2 = new PointShape(rect.UR.X, rect.UR.Y);
-            ScreenPointF screenCoordinate2 = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, pointShape2, canvas.Width, canvas.Height);
+            PointShape upperRightPoint = new PointShape(rect.UR.X, rect.UR.Y);
+            ScreenPointF upperRightScreen = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, upperRightPoint, canvas.Width, canvas.Height);
             // One pixel is added to each side so adjacent tiles overlap slightly and leave no
             // gaps.
-            Single width = screenCoordinate2.X - screenCoordinate.X + 1;
+            Single width = upperRightScreen.X - lowerLeftScreen.X + 1;
             // Screen Y grows downward while world Y grows upward, hence the absolute value.
-            Single height = Math.Abs(screenCoordinate2.Y - screenCoordinate.Y) + 1;
+            Single height = Math.Abs(upperRightScreen.Y - lowerLeftScreen.Y) + 1;
 
-            PointShape pointShape3 = new PointShape(center.X, center.Y);
-            ScreenPointF _screenCoordinate3 = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, pointShape3, canvas.Width, canvas.Height);
+            PointShape centerPoint = new PointShape(center.X, center.Y);
+            ScreenPointF centerScreen = ExtentHelper.ToScreenCoordinate(canvas.CurrentWorldExtent, centerPoint, canvas.Width, canvas.Height);
             // The image is placed by the tile centre converted to screen coordinates.
-            canvas.DrawScreenImage(geoImage, _screenCoordinate3.X, _screenCoordinate3.Y, width, height, DrawingLevel.LevelThree, 0.0f, 0.0f, 0.0f);
+            canvas.DrawScreenImage(geoImage, centerScreen.X, centerScreen.Y, width, height, DrawingLevel.LevelThree, 0.0f, 0.0f, 0.0f);
         }
 
         public enum GoogleMapsMapTypeEnum
