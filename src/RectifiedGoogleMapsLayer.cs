@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using System.Drawing.Imaging;
-using System.Drawing;
 using System.IO;
 using System.Threading;
 using ThinkGeo.MapSuite.Core;
@@ -63,7 +62,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
             // replaced.
             if (_rectifiedTerrace != null)
             {
-                _rectifiedTerrace.OnTerraceTileReady -= new TiledTerrace.TiledTerrace.OnTerraceTileReadyHandler(_rectifiedTerrace_OnTerraceTileReady);
+                _rectifiedTerrace.OnTerraceTileReady -= _rectifiedTerrace_OnTerraceTileReady;
             }
             TileFactoryBase tileFactory; 
             // When the map already uses the tile source projection, tiles are used as fetched;
@@ -77,7 +76,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
                 tileFactory = new RectifiedGoogleMapTileFactory(projection, _repositoryRoot, _productId);
             }       
             _rectifiedTerrace = new TiledTerrace.TiledTerrace(_repositoryRoot, tileFactory);
-            _rectifiedTerrace.OnTerraceTileReady += new TiledTerrace.TiledTerrace.OnTerraceTileReadyHandler(_rectifiedTerrace_OnTerraceTileReady);
+            _rectifiedTerrace.OnTerraceTileReady += _rectifiedTerrace_OnTerraceTileReady;
         }
 
         #region Events
@@ -352,7 +351,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
             {
                 if (_rectifiedTerrace.TileFactory is GoogleMapTileFactory)
                 {
-                    GoogleMapTileFactory factory = this._rectifiedTerrace.TileFactory as GoogleMapTileFactory;
+                    GoogleMapTileFactory factory = _rectifiedTerrace.TileFactory as GoogleMapTileFactory;
                     return factory.GoogleMapsMapType;
                 }
                 else
@@ -367,7 +366,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
             {
                 if (_rectifiedTerrace.TileFactory is GoogleMapTileFactory)
                 {
-                    GoogleMapTileFactory factory = this._rectifiedTerrace.TileFactory as GoogleMapTileFactory;
+                    GoogleMapTileFactory factory = _rectifiedTerrace.TileFactory as GoogleMapTileFactory;
                     factory.GoogleMapsMapType = value;
                 }
                 else

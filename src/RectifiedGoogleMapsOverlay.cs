@@ -1,8 +1,5 @@
 using ThinkGeo.MapSuite.DesktopEdition;
-using Framework = ThinkGeo.MapSuite.Core;
 using System;
-using System.Threading;
-using MapProjection = LANNOLOR.Projections.MapProjection;
 using LANNOLOR.UI.GoogleMap.TiledTerrace;
 
 namespace LANNOLOR.UI.GoogleMap.MapSuite
@@ -35,7 +32,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
             // redraws.
             _rectifiedGoogleMapsLayer.UseTheadForDrawing = true;
             this.Layers.Add(_rectifiedGoogleMapsLayer);
-            _rectifiedGoogleMapsLayer.OnOverlayTileReady += new RectifiedGoogleMapsLayer.OnOverlayTileReadyHandler(OnOverlayTileReady);
+            _rectifiedGoogleMapsLayer.OnOverlayTileReady += OnOverlayTileReady;
         }
 
         #endregion
