@@ -147,7 +147,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
         }
 
         /// <summary>
-        /// ProjectionRefSys for all maps
+        /// Short name of the map projection
         /// </summary>
         public String ShortProjectionNameString
         {

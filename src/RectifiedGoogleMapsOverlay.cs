@@ -79,7 +79,7 @@ namespace LANNOLOR.UI.GoogleMap.MapSuite
         }
 
         /// <summary>
-        /// ProjectionString for air photos
+        /// Short name of the map projection
         /// </summary>
         public String ShortProjectionNameString
         {
